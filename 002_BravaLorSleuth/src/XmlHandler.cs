@@ -146,9 +146,8 @@ namespace BravaLor.Sleuth
 
 		static public void LoadKnownPrograms(ref ArrayList knownTypes, ref string searchURL)
 		{
-			Process me = Process.GetCurrentProcess();
 			string dataFile = Path.Combine(
-				Path.GetDirectoryName(me.MainModule.FileName),
+				Application.StartupPath,
 				XmlHandler._systemData);
 
 			if( File.Exists(dataFile) )

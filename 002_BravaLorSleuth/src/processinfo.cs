@@ -497,7 +497,8 @@ namespace BravaLor.Sleuth
             // Lower-cased because FillProcInfo lower-cases the module's directory and compares
             // with plain string equality; the Windows path derived below inherits the lower case.
             _systemPath = Environment.SystemDirectory.ToLower();
-            _windowsPath = Path.GetDirectoryName(_systemPath);     // directory above the system directory is the windows directory.
+            // The directory above the system directory is the windows directory; Mono has neither.
+            _windowsPath = (_systemPath.Length > 0) ? Path.GetDirectoryName(_systemPath) : "";
 		}
 
 		public void InfoThreadProc() // runs until Stop() is called

@@ -125,12 +125,12 @@ namespace BravaLor.Sleuth
                 else
                 {
                     currentWordIndex++;
-
-                    // The line in progress is stored once the last word has been placed on it.
-                    if (currentWordIndex == originalWords.Length)
-                        newSentence.Add(actualLine);
                 }
             }
+
+            // The line in progress is stored once the words run out, however the text ends.
+            if (actualLine != "")
+                newSentence.Add(actualLine);
 
             string[] finalSentence = new string[newSentence.Count];
             newSentence.CopyTo(finalSentence, 0);
