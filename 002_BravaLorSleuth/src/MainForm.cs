@@ -46,9 +46,6 @@ namespace BravaLor.Sleuth
 			XmlHandler.LoadKnownPrograms(ref _knownTypes, ref searchURL);
 			ManagementScope scope = new ManagementScope(@"\\.\root\cimv2");
 			_processInfo = new ProcessInfo(_knownTypes, _hideItem.Checked, ref scope);
-
-			_hiddenChange = new HiddenChangeDelegate(OnListChanged);
-			_visibleChange = new VisibleChangeDelegate(OnListChanged);
 		}
 
 		protected override void OnLoad(EventArgs e)
@@ -56,8 +53,8 @@ namespace BravaLor.Sleuth
 			base.OnLoad(e);
 
 			// The passes start once the window has a handle for the notifications to reach.
-			DelegateHandler.Instance.HiddenChange += _hiddenChange;
-			DelegateHandler.Instance.VisibleChange += _visibleChange;
+			DelegateHandler.Instance.HiddenChange += new HiddenChangeDelegate(OnListChanged);
+			DelegateHandler.Instance.VisibleChange += new VisibleChangeDelegate(OnListChanged);
 			_infoThread = new Thread(new ThreadStart(_processInfo.InfoThreadProc));
 			_infoThread.IsBackground = true;
 			_infoThread.Start();
@@ -70,8 +67,8 @@ namespace BravaLor.Sleuth
 			{
 				_infoThread.Join();
 			}
-			DelegateHandler.Instance.HiddenChange -= _hiddenChange;
-			DelegateHandler.Instance.VisibleChange -= _visibleChange;
+			DelegateHandler.Instance.HiddenChange -= new HiddenChangeDelegate(OnListChanged);
+			DelegateHandler.Instance.VisibleChange -= new VisibleChangeDelegate(OnListChanged);
 
 			base.OnClosed(e);
 		}
@@ -157,7 +154,5 @@ namespace BravaLor.Sleuth
 		private ArrayList _knownTypes = new ArrayList();
 		private ProcessInfo _processInfo;
 		private Thread _infoThread;
-		private HiddenChangeDelegate _hiddenChange;
-		private VisibleChangeDelegate _visibleChange;
 	}
 }

@@ -28,7 +28,6 @@ namespace BravaLor.Sleuth
 
 		public ProgramWindows()
 		{
-			Reset();
 		}
 
 		public void Reset()
@@ -38,8 +37,15 @@ namespace BravaLor.Sleuth
 			EnumWindows(new EnumWindowsProc(AddWindow), IntPtr.Zero);
 		}
 
+		/// <summary>
+		/// The list is read on the first move, unless Reset has read it already.
+		/// </summary>
 		public bool MoveNext()
 		{
+			if (null == _windows)
+			{
+				Reset();
+			}
 			_index++;
 			return (_index < _windows.Count);
 		}
