@@ -112,6 +112,18 @@ public class SleuthTests : IDisposable
             Assert.True(elsewhereRecord.Show);
             Assert.StartsWith("Program is not in expected location.", elsewhereRecord.Description);
 
+            // Nothing has changed, so the next passes leave these records as they are.
+            Record(info, shownOnDefault).Description = "kept";
+            elsewhereRecord.Description = "kept";
+            for (int pass = 0; pass < 2; pass++)
+            {
+                ArrayList list = info.ProcList;
+                while (list == info.ProcList)
+                    Thread.Sleep(50);
+            }
+            Assert.Equal("kept", Record(info, shownOnDefault).Description);
+            Assert.Equal("kept", elsewhereRecord.Description);
+
             info.HideSystemProcs = false;
             for (int i = 0; i < 50 && !hiddenRecord.Show; i++)
                 Thread.Sleep(100);

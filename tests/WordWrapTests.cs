@@ -13,5 +13,6 @@ public class WordWrapTests
     public void KeepsTheLastWordOfALineEndingInASpace()
     {
         Assert.Equal("hello\nworld", WordWrap.Wrap("hello world ", 8));
+        Assert.Equal("", WordWrap.Wrap("          ", 8));
     }
 }

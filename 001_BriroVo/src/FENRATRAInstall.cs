@@ -52,8 +52,14 @@ namespace BriroVo
                     LocationReader = new StreamReader(settingsfilepath);
                     if (LocationReader != null)
                     {
-                        LocationDoc.Load(LocationReader);
-                        LocationReader.Close();
+                        try
+                        {
+                            LocationDoc.Load(LocationReader);
+                        }
+                        finally
+                        {
+                            LocationReader.Close();
+                        }
                     }
                 }
                 catch (FileNotFoundException)
@@ -154,8 +160,10 @@ namespace BriroVo
                         File.Delete(startuplauncher);
                 }
             }
-            catch 
+            catch (Exception ex)
             {
+                // The installer host rolls the install back and reports why.
+                throw new InstallException(ex.Message, ex);
             }
 		}
 
@@ -180,8 +188,14 @@ namespace BriroVo
                 LocationReader = new StreamReader(settingsfilepath);
                 if (LocationReader != null)
                 {
-                    LocationDoc.Load(LocationReader);
-                    LocationReader.Close();
+                    try
+                    {
+                        LocationDoc.Load(LocationReader);
+                    }
+                    finally
+                    {
+                        LocationReader.Close();
+                    }
                 }
                 XmlNode appLocationNode = null;
                 if (LocationDoc.ChildNodes.Count > 1)
@@ -234,7 +248,14 @@ namespace BriroVo
                         foreach (Process aproc in pname)
                         {
                             aproc.CloseMainWindow();
-                            aproc.Kill();
+                            try
+                            {
+                                aproc.Kill();
+                            }
+                            catch (InvalidOperationException)
+                            {
+                                // it has already exited after CloseMainWindow
+                            }
                             for (int i = 0; i < 50; i++)
                             {
                                 try

@@ -33,8 +33,14 @@ namespace BravaLor.Sleuth
 					XmlTextReader reader = new XmlTextReader(dataFile);
 					reader.XmlResolver = null;
 					XmlDocument doc = new XmlDocument();
-					doc.Load(reader);
-					reader.Close();
+					try
+					{
+						doc.Load(reader);
+					}
+					finally
+					{
+						reader.Close();
+					}
 
 					// Load the splash nodes and read the settings based on the version.
 					XmlNodeList nodeList = doc.GetElementsByTagName("SplashSettings");
@@ -157,8 +163,14 @@ namespace BravaLor.Sleuth
 					XmlTextReader reader = new XmlTextReader(dataFile);
 					reader.XmlResolver = null;
 					XmlDocument doc = new XmlDocument();
-					doc.Load(reader);
-					reader.Close();
+					try
+					{
+						doc.Load(reader);
+					}
+					finally
+					{
+						reader.Close();
+					}
 	
 					// Search URL
 					XmlNodeList nodeList = doc.GetElementsByTagName("SearchURL");
@@ -333,8 +345,14 @@ namespace BravaLor.Sleuth
 					XmlTextReader reader = new XmlTextReader(dataFile);
 					reader.XmlResolver = null;
 					XmlDocument doc = new XmlDocument();
-					doc.Load(reader);
-					reader.Close();
+					try
+					{
+						doc.Load(reader);
+					}
+					finally
+					{
+						reader.Close();
+					}
 
 					// Known user added Programs
 					XmlNodeList nodeList = doc.GetElementsByTagName(XmlHandler._userProgramsNode);

@@ -170,8 +170,15 @@ namespace BravaLor.Sleuth
                 _name = process.ProcessName; ;
             }
             _process = process;
-            // The first CPU reading therefore measures from the moment this record was built.
-            _lastCPU = _process.TotalProcessorTime;
+            // The first CPU reading therefore measures from the moment this record was built; where
+            // the times can't be read, it starts from zero.
+            try
+            {
+                _lastCPU = _process.TotalProcessorTime;
+            }
+            catch
+            {
+            }
             _lastTime = System.DateTime.Now;
             _isKnown = false;
             _progType = KnownTypeEnum.Program;
@@ -420,7 +427,7 @@ namespace BravaLor.Sleuth
                         DateTime curTime = DateTime.Now;
                         double dUsedCPU = curCPU.Ticks - _lastCPU.Ticks;
                         double dTime = curTime.Ticks - _lastTime.Ticks;
-                        double fPercent = dUsedCPU / dTime;
+                        double fPercent = (dTime > 0.0) ? dUsedCPU / dTime : 0;
                         _lastCPU = curCPU;
                         _lastTime = curTime;
 
@@ -595,7 +602,7 @@ namespace BravaLor.Sleuth
                                 visibleChanged |= !curProcessInfo.HiddenProgram;
                             }
                         }
-                        else if (curProcessInfo.Show != (!_hideSystemProcs || !curProcessInfo.IsKnown))
+                        else if (curProcessInfo.Show != (!_hideSystemProcs || !curProcessInfo.IsKnown || curProcessInfo.AlwaysShow))
                         {
                             // hide/unhide process change is pending, do it now
                             // lock the list here so no one tries to access the list
@@ -603,9 +610,10 @@ namespace BravaLor.Sleuth
                             lock (_curProcList.SyncRoot)
                             {
                                 // Reached when the record's Show differs from what the hide
-                                // setting alone gives (shown when hiding is off or the process
-                                // isn't known). The record is rebuilt under the list lock because
-                                // the display may be reading it.
+                                // setting gives (shown when hiding is off, the process isn't
+                                // known, or FillProcInfo found it always shown). The record is
+                                // rebuilt under the list lock because the display may be reading
+                                // it.
                                 FillProcInfo(ref curProcessInfo);
                                 FixUpWindow(ref curProcessInfo);
                             }
@@ -850,6 +858,7 @@ namespace BravaLor.Sleuth
             // If no services or known types were found, hide the process if the 
             // user asked not to see system processes.
 			info.Show = alwaysShow || (_hideSystemProcs == false) || (info.IsKnown == false) || info.WrongLocation;
+			info.AlwaysShow = alwaysShow || info.WrongLocation;
 			// A known program in the wrong folder stays shown even when system programs are
 			// hidden. Records that end up hidden skip the WMI queries and naming below.
 			if( info.Show == true )
@@ -899,6 +908,7 @@ namespace BravaLor.Sleuth
 								// Check services in known types table
 								info.IsKnown = IsKnownType(ref _knownTypes, serviceName, KnownTypeEnum.Service, out knownType, out alwaysShow);
 								info.Show = alwaysShow || (_hideSystemProcs == false) || (info.IsKnown == false);
+								info.AlwaysShow = alwaysShow;
 								if (info.Show)
 								{
 							
@@ -926,6 +936,8 @@ namespace BravaLor.Sleuth
 											MessageBoxButtons.OK,
 											MessageBoxIcon.Error);
 						}
+						serviceInfo.Dispose();
+						searcher.Dispose();
 					}
 					else
 					{
@@ -971,11 +983,13 @@ namespace BravaLor.Sleuth
                                             MessageBoxButtons.OK,
 										    MessageBoxIcon.Error);
 						}
+						processInfo.Dispose();
+						searcher.Dispose();
 
 						// check to see if it's RunDLL32
 						if ("rundll32" == info.Proc.ProcessName)
 						{
-							info.Name = info.Name + " " + info.Proc.StartInfo.Arguments;
+							info.Name = info.LookupName + " " + info.Proc.StartInfo.Arguments;
 						}
 						// see if it's dllhost
 						else if ("dllhost" == info.Proc.ProcessName)
@@ -991,6 +1005,7 @@ namespace BravaLor.Sleuth
 							// The COM+ package check replaces the program-level IsKnown and Show
 							// and, like the service check, ignores the folder.
 							info.Show = alwaysShow || (_hideSystemProcs == false) || (info.IsKnown == false);
+							info.AlwaysShow = alwaysShow;
 							if (info.Show)
 							{
                                 // The known description replaces the current one only when that
@@ -1002,7 +1017,7 @@ namespace BravaLor.Sleuth
                                 }
 								// A new record for package P in dllhost.exe becomes "P -
 								// dllhost.exe", with lookup name "P dllhost.exe".
-								info.Name = dllName + " - " + info.Name;
+								info.Name = dllName + " - " + info.LookupName;
                                 info.LookupName = dllName + " " + info.LookupName;
 							}
 						}

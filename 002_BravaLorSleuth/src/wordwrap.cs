@@ -128,8 +128,9 @@ namespace BravaLor.Sleuth
                 }
             }
 
-            // The line in progress is stored once the words run out, however the text ends.
-            if (actualLine != "")
+            // The line in progress is stored once the words run out, however the text ends; a line
+            // of spaces alone becomes one empty line.
+            if (actualLine != "" || newSentence.Count == 0)
                 newSentence.Add(actualLine);
 
             string[] finalSentence = new string[newSentence.Count];

@@ -56,7 +56,7 @@ namespace System.Management
         private Hashtable _properties;
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         internal ManagementObjectCollection(ArrayList objects)
         {
@@ -68,10 +68,18 @@ namespace System.Management
             return _objects.GetEnumerator();
         }
 
+        /// <summary>
+        /// Lets go of the results; the collection is empty afterwards.
+        /// </summary>
+        public void Dispose()
+        {
+            _objects.Clear();
+        }
+
         private ArrayList _objects;
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query)
         {
@@ -114,6 +122,13 @@ namespace System.Management
                 }
             }
             return new ManagementObjectCollection(objects);
+        }
+
+        /// <summary>
+        /// Holds nothing between queries, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         private ObjectQuery _query;
