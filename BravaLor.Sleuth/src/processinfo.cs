@@ -167,7 +167,7 @@ namespace BravaLor.Sleuth
             }
             catch
             {
-                _name = process.ProcessName; ;
+                _name = process.ProcessName;
             }
             _process = process;
             // The first CPU reading therefore measures from the moment this record was built; where
@@ -389,7 +389,7 @@ namespace BravaLor.Sleuth
                         double dTime = curTime.Ticks - _lastTime.Ticks;
                         if (dTime > 0.0)
                         {
-                            cpuTime = (double)(dUsedCPU / dTime);
+                            cpuTime = dUsedCPU / dTime;
                             cpuTime = Math.Max(0, cpuTime);
                             cpuTime = Math.Min(1, cpuTime);
                         }

@@ -87,7 +87,7 @@ namespace BriroVo
                 {
                     if (anode.Attributes.Count > 0)
                     {
-                        tempAttrib = (XmlAttribute)anode.Attributes["progid"];
+                        tempAttrib = anode.Attributes["progid"];
                         if (tempAttrib != null)
                         {
                             if (tempAttrib.Value == AppProgID)
@@ -139,10 +139,9 @@ namespace BriroVo
                 string launcherfilepath = commonAppData + @"\" + "GalteNexLauncher.exe";
                 if (bReadyForLauncher && (File.Exists(launcherfilepath)))
                 {
-                    string aprocessname = "GalteNexLauncher";
-                    Process[] pname = Process.GetProcessesByName(aprocessname);
+                    Process[] launcherProcesses = Process.GetProcessesByName("GalteNexLauncher");
                     bool bLauncherIsRunning = false;
-                    if (pname.Length > 0)
+                    if (launcherProcesses.Length > 0)
                     {
                         bLauncherIsRunning = true;
                     }
@@ -173,9 +172,7 @@ namespace BriroVo
 
             //GalteNex Software            
             string TopLevelFolderName = @"GalteNex Software";
-            string AppFileName = this.Context.Parameters["filename"];
             string AppProgID = this.Context.Parameters["progid"];
-            string AppName = this.Context.Parameters["appname"];
 
             //deal with the Path for All Users
             string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\" + TopLevelFolderName;
@@ -206,7 +203,7 @@ namespace BriroVo
                     XmlNodeList AppInfoList = appLocationNode.SelectNodes("AppInfo");
                     foreach (XmlNode anode in AppInfoList)
                     {
-                        if (((XmlAttribute)anode.Attributes["progid"]).Value != AppProgID)
+                        if (anode.Attributes["progid"].Value != AppProgID)
                         {
                             removeNodesArray.Add(anode);
                         }
@@ -220,7 +217,7 @@ namespace BriroVo
                         {
                             XmlNode newAppInfoNode = LocationDocCopy.CreateElement("AppInfo");
                             XmlAttribute progidAttr = LocationDocCopy.CreateAttribute("progid");
-                            progidAttr.Value = ((XmlAttribute)anode.Attributes["progid"]).Value;
+                            progidAttr.Value = anode.Attributes["progid"].Value;
                             newAppInfoNode.Attributes.Append(progidAttr);
                             XmlNode existingPathNode = anode.FirstChild;
                             XmlNode existingNameNode = anode.LastChild;
@@ -243,9 +240,8 @@ namespace BriroVo
                     else
                     {
                         //kill the launcher as its the last FENRATRA app to be uninstalled
-                        string aprocessname = @"GalteNexLauncher";
-                        Process[] pname = Process.GetProcessesByName(aprocessname);
-                        foreach (Process aproc in pname)
+                        Process[] launcherProcesses = Process.GetProcessesByName("GalteNexLauncher");
+                        foreach (Process aproc in launcherProcesses)
                         {
                             aproc.CloseMainWindow();
                             try
