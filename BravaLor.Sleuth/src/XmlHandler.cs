@@ -200,28 +200,28 @@ namespace BravaLor.Sleuth
 									KnownSystemType known = new KnownSystemType(name.Value);
 									known.KnownType = KnownTypeEnum.Program;
 
-									XmlNode node2 = nnm.GetNamedItem("Description");
-									if( node2 != null )
+									XmlNode description = nnm.GetNamedItem("Description");
+									if( description != null )
 									{
-										known.Description = node2.Value;
+										known.Description = description.Value;
 									}
 
-									XmlNode node3 = nnm.GetNamedItem("Location");
-									if( node3 != null )
+									XmlNode location = nnm.GetNamedItem("Location");
+									if( location != null )
 									{
-										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),node3.Value);
+										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),location.Value);
 									}
 
-									XmlNode node4 = nnm.GetNamedItem("LocExt");
-									if( node4 != null )
+									XmlNode locExt = nnm.GetNamedItem("LocExt");
+									if( locExt != null )
 									{
-										known.LocationExt = node4.Value;
+										known.LocationExt = locExt.Value;
 									}
 
-									XmlNode node5 = nnm.GetNamedItem("ShowOnDefault");
-									if( node5 != null )
+									XmlNode showOnDefault = nnm.GetNamedItem("ShowOnDefault");
+									if( showOnDefault != null )
 									{
-										known.ShowOnDefault = bool.Parse(node5.Value);
+										known.ShowOnDefault = bool.Parse(showOnDefault.Value);
 									}
 
 									knownTypes.Add(known);
@@ -246,28 +246,28 @@ namespace BravaLor.Sleuth
 									KnownSystemType known = new KnownSystemType(name.Value);
 									known.KnownType = KnownTypeEnum.Service;
 
-									XmlNode node2 = nnm.GetNamedItem("Description");
-									if( node2 != null )
+									XmlNode description = nnm.GetNamedItem("Description");
+									if( description != null )
 									{
-										known.Description = node2.Value;
+										known.Description = description.Value;
 									}
 
-									XmlNode node3 = nnm.GetNamedItem("Location");
-									if( node3 != null )
+									XmlNode location = nnm.GetNamedItem("Location");
+									if( location != null )
 									{
-										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),node3.Value);
+										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),location.Value);
 									}
 
-									XmlNode node4 = nnm.GetNamedItem("LocExt");
-									if( node4 != null )
+									XmlNode locExt = nnm.GetNamedItem("LocExt");
+									if( locExt != null )
 									{
-										known.LocationExt = node4.Value;
+										known.LocationExt = locExt.Value;
 									}
 
-									XmlNode node5 = nnm.GetNamedItem("ShowOnDefault");
-									if( node5 != null )
+									XmlNode showOnDefault = nnm.GetNamedItem("ShowOnDefault");
+									if( showOnDefault != null )
 									{
-										known.ShowOnDefault = bool.Parse(node5.Value);
+										known.ShowOnDefault = bool.Parse(showOnDefault.Value);
 									}
 
 									knownTypes.Add(known);
@@ -292,28 +292,28 @@ namespace BravaLor.Sleuth
 									KnownSystemType known = new KnownSystemType(name.Value);
 									known.KnownType = KnownTypeEnum.DLLHost;
 
-									XmlNode node2 = nnm.GetNamedItem("Description");
-									if( node2 != null )
+									XmlNode description = nnm.GetNamedItem("Description");
+									if( description != null )
 									{
-										known.Description = node2.Value;
+										known.Description = description.Value;
 									}
 
-									XmlNode node3 = nnm.GetNamedItem("Location");
-									if( node3 != null )
+									XmlNode location = nnm.GetNamedItem("Location");
+									if( location != null )
 									{
-										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),node3.Value);
+										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),location.Value);
 									}
 
-									XmlNode node4 = nnm.GetNamedItem("LocExt");
-									if( node4 != null )
+									XmlNode locExt = nnm.GetNamedItem("LocExt");
+									if( locExt != null )
 									{
-										known.LocationExt = node4.Value;
+										known.LocationExt = locExt.Value;
 									}
 
-									XmlNode node5 = nnm.GetNamedItem("ShowOnDefault");
-									if( node5 != null )
+									XmlNode showOnDefault = nnm.GetNamedItem("ShowOnDefault");
+									if( showOnDefault != null )
 									{
-										known.ShowOnDefault = bool.Parse(node5.Value);
+										known.ShowOnDefault = bool.Parse(showOnDefault.Value);
 									}
 
 									knownTypes.Add(known);
@@ -371,28 +371,28 @@ namespace BravaLor.Sleuth
 									known.KnownType = KnownTypeEnum.Program;
 									known.UserAdded = true;
 
-									XmlNode node2 = nnm.GetNamedItem("Description");
-									if( node2 != null )
+									XmlNode description = nnm.GetNamedItem("Description");
+									if( description != null )
 									{
-										known.Description = node2.Value;
+										known.Description = description.Value;
 									}
 
-									XmlNode node3 = nnm.GetNamedItem("Location");
-									if( node3 != null )
+									XmlNode location = nnm.GetNamedItem("Location");
+									if( location != null )
 									{
-										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),node3.Value);
+										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),location.Value);
 									}
 
-									XmlNode node4 = nnm.GetNamedItem("LocExt");
-									if( node4 != null )
+									XmlNode locExt = nnm.GetNamedItem("LocExt");
+									if( locExt != null )
 									{
-										known.LocationExt = node4.Value;
+										known.LocationExt = locExt.Value;
 									}
 
-									XmlNode node5 = nnm.GetNamedItem("ShowOnDefault");
-									if( node5 != null )
+									XmlNode showOnDefault = nnm.GetNamedItem("ShowOnDefault");
+									if( showOnDefault != null )
 									{
-										known.ShowOnDefault = bool.Parse(node5.Value);
+										known.ShowOnDefault = bool.Parse(showOnDefault.Value);
 									}
 
 									knownTypes.Add(known);
@@ -418,28 +418,28 @@ namespace BravaLor.Sleuth
 									known.KnownType = KnownTypeEnum.Service;
 									known.UserAdded = true;
 
-									XmlNode node2 = nnm.GetNamedItem("Description");
-									if( node2 != null )
+									XmlNode description = nnm.GetNamedItem("Description");
+									if( description != null )
 									{
-										known.Description = node2.Value;
+										known.Description = description.Value;
 									}
 
-									XmlNode node3 = nnm.GetNamedItem("Location");
-									if( node3 != null )
+									XmlNode location = nnm.GetNamedItem("Location");
+									if( location != null )
 									{
-										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),node3.Value);
+										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),location.Value);
 									}
 
-									XmlNode node4 = nnm.GetNamedItem("LocExt");
-									if( node4 != null )
+									XmlNode locExt = nnm.GetNamedItem("LocExt");
+									if( locExt != null )
 									{
-										known.LocationExt = node4.Value;
+										known.LocationExt = locExt.Value;
 									}
 
-									XmlNode node5 = nnm.GetNamedItem("ShowOnDefault");
-									if( node5 != null )
+									XmlNode showOnDefault = nnm.GetNamedItem("ShowOnDefault");
+									if( showOnDefault != null )
 									{
-										known.ShowOnDefault = bool.Parse(node5.Value);
+										known.ShowOnDefault = bool.Parse(showOnDefault.Value);
 									}
 
 									knownTypes.Add(known);
@@ -465,28 +465,28 @@ namespace BravaLor.Sleuth
 									known.KnownType = KnownTypeEnum.DLLHost;
 									known.UserAdded = true;
 
-									XmlNode node2 = nnm.GetNamedItem("Description");
-									if( node2 != null )
+									XmlNode description = nnm.GetNamedItem("Description");
+									if( description != null )
 									{
-										known.Description = node2.Value;
+										known.Description = description.Value;
 									}
 
-									XmlNode node3 = nnm.GetNamedItem("Location");
-									if( node3 != null )
+									XmlNode location = nnm.GetNamedItem("Location");
+									if( location != null )
 									{
-										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),node3.Value);
+										known.LocationType = (KnownSystemType.LocationEnum)Enum.Parse(typeof(KnownSystemType.LocationEnum),location.Value);
 									}
 
-									XmlNode node4 = nnm.GetNamedItem("LocExt");
-									if( node4 != null )
+									XmlNode locExt = nnm.GetNamedItem("LocExt");
+									if( locExt != null )
 									{
-										known.LocationExt = node4.Value;
+										known.LocationExt = locExt.Value;
 									}
 
-									XmlNode node5 = nnm.GetNamedItem("ShowOnDefault");
-									if( node5 != null )
+									XmlNode showOnDefault = nnm.GetNamedItem("ShowOnDefault");
+									if( showOnDefault != null )
 									{
-										known.ShowOnDefault = bool.Parse(node5.Value);
+										known.ShowOnDefault = bool.Parse(showOnDefault.Value);
 									}
 
 									knownTypes.Add(known);
