@@ -54,7 +54,7 @@ namespace BravaLor.Sleuth
             _description = "";
             _locationType = LocationEnum.Unknown;
             _locExt = "";
-            _showByDefault = false;
+            _showOnDefault = false;
             _userAdded = false;
 		}
 
@@ -70,7 +70,7 @@ namespace BravaLor.Sleuth
             _knownType = src.KnownType;
             _locExt = src.LocationExt;
             _userAdded = src.UserAdded;
-            _showByDefault = src.ShowOnDefault;
+            _showOnDefault = src.ShowOnDefault;
         }
 
         public string Name
@@ -122,8 +122,8 @@ namespace BravaLor.Sleuth
         /// </summary>
         public bool ShowOnDefault
         {
-            get { return _showByDefault; }
-            set { _showByDefault = value; }
+            get { return _showOnDefault; }
+            set { _showOnDefault = value; }
         }
 
         public bool UserAdded
@@ -138,7 +138,7 @@ namespace BravaLor.Sleuth
         private KnownTypeEnum _knownType;
         private string _locExt;
         private bool _userAdded;
-        private bool _showByDefault;
+        private bool _showOnDefault;
 	}
 
 	/// <summary>
