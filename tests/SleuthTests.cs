@@ -12,7 +12,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Program Sleuth's jobs, through its own classes, with child processes to find.
+/// What Program Sleuth does, through its own classes, with child processes to find.
 /// </summary>
 public class SleuthTests : IDisposable
 {
